@@ -1,6 +1,6 @@
 using System;
 using Microsoft.Win32;
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 using NLog;
 using System.Diagnostics;
 using System.IO;
@@ -163,9 +163,13 @@ namespace MySqlExport
                     processInfo.Arguments += (" -p" + QuoteArgument(password));
                 }
 
-                // The archiver's exit code is never read, so a failed archive still reports
-                // success; only a failure to start the process lands in the catch.
-                Process.Start(processInfo).WaitForExit();
+                Process process = Process.Start(processInfo);
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    _logger.Error(String.Format("Error zipping SQL file! 7-Zip exit code: {0}", process.ExitCode));
+                    return false;
+                }
             }
             catch (Exception ex)
             {
