@@ -22,7 +22,7 @@ namespace MySqlExport.Tests
             Assert.Equal(0, Run("mariadb", "-h127.0.0.1", "-ubackup", "-pbackup", "-e",
                 "DROP DATABASE IF EXISTS mysqlexport_test; CREATE DATABASE mysqlexport_test; USE mysqlexport_test;" +
                 "CREATE TABLE customers (id INT PRIMARY KEY, name VARCHAR(50)); INSERT INTO customers VALUES (1, 'Alice'), (2, 'Bob');" +
-                "CREATE TABLE orders (id INT PRIMARY KEY, item VARCHAR(50)); INSERT INTO orders VALUES (10, 'Widget'), (11, 'Gadget');").Code);
+                "CREATE TABLE orders (id INT PRIMARY KEY, item VARCHAR(50)); INSERT INTO orders VALUES (10, 'Widget'), (11, 'Gadget');"));
         }
 
         public void Dispose() => Directory.Delete(_dir, true);
@@ -35,17 +35,17 @@ namespace MySqlExport.Tests
                 Directory.CreateDirectory(Path.Combine(registry, "LocalMachine", "software", "mysql ab"));
             }
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
-            return Run("mono", [Path.Combine(ExeDir, "MySqlExport.exe"), .. args]).Code;
+            return Run("mono", [Path.Combine(ExeDir, "MySqlExport.exe"), .. args]);
         }
 
-        private static (int Code, string Output) Run(string file, params string[] args)
+        private static int Run(string file, params string[] args)
         {
             var info = new ProcessStartInfo(file, args) { RedirectStandardInput = true, RedirectStandardOutput = true };
             using Process process = Process.Start(info)!;
             process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
+            process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-            return (process.ExitCode, output);
+            return process.ExitCode;
         }
 
         [Theory]
@@ -59,7 +59,7 @@ namespace MySqlExport.Tests
             Assert.Equal(0, Export(true, Database + "backup", SqlPath, password));
 
             Assert.False(File.Exists(SqlPath));
-            Assert.Equal(0, Run("7z", "e", "-o" + Path.Combine(_dir, "out"), ZipPath).Code);
+            Assert.Equal(0, Run("7z", "e", "-o" + Path.Combine(_dir, "out"), ZipPath));
             string dump = File.ReadAllText(Path.Combine(_dir, "out", "backup.sql"));
             foreach (string text in new[] { "CREATE TABLE IF NOT EXISTS `customers`", "'Alice'", "'Bob'", "CREATE TABLE IF NOT EXISTS `orders`", "'Widget'", "'Gadget'" })
             {
@@ -79,8 +79,8 @@ namespace MySqlExport.Tests
 
             Assert.Equal(0, Export(true, Database + "backup", SqlPath, password));
 
-            Assert.Equal(0, Run("7z", "t", "-p" + password, ZipPath).Code);
-            Assert.NotEqual(0, Run("7z", "t", "-pwrong", ZipPath).Code);
+            Assert.Equal(0, Run("7z", "t", "-p" + password, ZipPath));
+            Assert.NotEqual(0, Run("7z", "t", "-pwrong", ZipPath));
         }
 
         [Fact]
