@@ -52,14 +52,14 @@ namespace MySqlExport
             if (!IsMySqlInstalled())
             {
                 _logger.Info("Returning success, because MySQL does not appear to be installed, which indicates forms are not being used.");
-                return ExtiCodeToInt(ExitCode.Success);
+                return ExitCodeToInt(ExitCode.Success);
             }
 
             // Make sure enough arguments were passed in
             if (args.Length < (int)ArgumentIndex.ArgumentCount)
             {
                 _logger.Error(String.Format("Not enough arguments (only {0})", args.Length));
-                return ExtiCodeToInt(ExitCode.NotEnoughCommandArguments);
+                return ExitCodeToInt(ExitCode.NotEnoughCommandArguments);
             }
 
             // Step 1: Create SQL file
@@ -67,7 +67,7 @@ namespace MySqlExport
             string backupFilePath = args[(int)ArgumentIndex.BackupFilePath];
             if (!BackupDatabase(connectionString, backupFilePath))
             {
-                return ExtiCodeToInt(ExitCode.BackupError);
+                return ExitCodeToInt(ExitCode.BackupError);
             }
 
             // Step 2: Zip SQL file
@@ -76,18 +76,18 @@ namespace MySqlExport
             // returns, so the raw dump is kept whenever an earlier step fails.
             if (!ZipDatabase(backupFilePath, password))
             {
-                return ExtiCodeToInt(ExitCode.ZipError);
+                return ExitCodeToInt(ExitCode.ZipError);
             }
 
             // Step 3: Clean up by deleting SQL file
             if (!DeleteFile(backupFilePath))
             {
-                return ExtiCodeToInt(ExitCode.DeleteSqlFileError);
+                return ExitCodeToInt(ExitCode.DeleteSqlFileError);
             }
 
             // Program completed successfully
             _logger.Info("Backup completed successfully");
-            return ExtiCodeToInt(ExitCode.Success);
+            return ExitCodeToInt(ExitCode.Success);
         }
 
         private static bool IsMySqlInstalled()
@@ -101,7 +101,7 @@ namespace MySqlExport
         /// <summary>
         /// Logs the exit code before returning it, so every exit path records its outcome.
         /// </summary>
-        private static int ExtiCodeToInt(ExitCode exitCode)
+        private static int ExitCodeToInt(ExitCode exitCode)
         {
             _logger.Info(String.Format("Exit code: {0} = {1}", exitCode, (int)exitCode));
             return (int)exitCode;
