@@ -51,7 +51,7 @@ namespace MySqlExport.Tests
         [Theory]
         [InlineData("nozippass")]
         [InlineData("")]
-        public void J1_BacksUpEveryTableIntoAnOpenZipAndDeletesTheSql(string password)
+        public void BacksUpEveryTableIntoAnOpenZipAndDeletesTheSql(string password)
         {
             string log = Path.Combine(ExeDir, "MySqlExport.log");
             long logStart = File.Exists(log) ? new FileInfo(log).Length : 0;
@@ -73,7 +73,7 @@ namespace MySqlExport.Tests
         }
 
         [Fact]
-        public void J2_EncryptsTheZipWithThePassword()
+        public void EncryptsTheZipWithThePassword()
         {
             string password = "pa\"ss \\\"word\\";
 
@@ -84,7 +84,7 @@ namespace MySqlExport.Tests
         }
 
         [Fact]
-        public void J3_SkipsWhereMySqlIsNotInstalled()
+        public void SkipsWhereMySqlIsNotInstalled()
         {
             Assert.Equal(0, Export(false, Database + "backup", SqlPath, "nozippass"));
 
@@ -92,13 +92,13 @@ namespace MySqlExport.Tests
         }
 
         [Fact]
-        public void J4_RefusesTooFewArguments()
+        public void RefusesTooFewArguments()
         {
             Assert.Equal(1, Export(true, Database + "backup", SqlPath));
         }
 
         [Fact]
-        public void J5_ReportsAFailedDump()
+        public void ReportsAFailedDump()
         {
             Assert.Equal(2, Export(true, Database + "wrong", SqlPath, "nozippass"));
 
@@ -106,7 +106,7 @@ namespace MySqlExport.Tests
         }
 
         [Fact]
-        public void J6_ReportsAFailedZipAndKeepsTheSql()
+        public void ReportsAFailedZipAndKeepsTheSql()
         {
             Directory.CreateDirectory(ZipPath);
 
